@@ -593,15 +593,15 @@ namespace EvvoNia.HomeManager.Core
             foreach (var i in JsonExtensions.StrList(o, "inputs"))
             {
                 InputType value;
-                // Unknown names become None instead of failing the load. Normalize then fixes the
-                // count.
-                m.Inputs.Add(Enum.TryParse(i, out value) ? value : InputType.None);
+                // Unknown names become Desabilitado instead of failing the load. Normalize then
+                // fixes the count.
+                m.Inputs.Add(Enum.TryParse(i, out value) ? value : InputType.Desabilitado);
             }
 
             foreach (var i in JsonExtensions.StrList(o, "outputInit"))
             {
                 OutputInitState value;
-                m.OutputInit.Add(Enum.TryParse(i, out value) ? value : OutputInitState.None);
+                m.OutputInit.Add(Enum.TryParse(i, out value) ? value : OutputInitState.UltimoEstado);
             }
 
             {

@@ -361,6 +361,7 @@ namespace EvvoNia.HomeManager.Core
             switch (t)
             {
                 case InputType.Interruptor: return T("Interruptor", "Switch");
+                case InputType.InterruptorAntirepique: return T("Interruptor (antirrepique)", "Switch (debounced)");
                 case InputType.Sensor: return "Sensor";
                 case InputType.Desabilitado: return T("Desabilitada", "Disabled");
                 default: return T("Pulsador", "Push button");

@@ -10,7 +10,7 @@ namespace EvvoNia.HomeManager.Core
     /// The integer values are written out, so reordering or inserting members does not change the
     /// number behind an existing name.
     /// </summary>
-    public enum InputType { Pulsador = 0, Interruptor = 1, Sensor = 2, Desabilitado = 3 }
+    public enum InputType { Pulsador = 0, Interruptor = 1, Sensor = 2, Desabilitado = 3, InterruptorAntirepique = 4 }
 
     public enum AnalogType
     {
