@@ -21,7 +21,7 @@ namespace EvvoNia.HomeManager.Tests
             _ctl = NewController(_net, _log);
         }
 
-        internal static HmController NewController(FakeNetwork net, List<string> log)
+        internal static HmController NewController(IHmNetwork net, List<string> log)
         {
             return new HmController(net, l => { lock (log) log.Add(l); })
             {
