@@ -167,11 +167,17 @@ namespace EvvoNia.HomeManager.Host
         /// <summary>A push-button press: a click, or a hold.</summary>
         public void Press(int input, bool hold) { Send("BTN:" + N(input) + "," + (hold ? "1" : "0")); }
 
-        /// <summary>A switch or sensor input opens (true) or closes (false).</summary>
+        /// <summary>A switch or sensor input opens (true) or closes (false): a sensor reports every input's state, a switch its change.</summary>
         public void SetInput(int input, bool open)
         {
-            lock (_lock) InputStates[input - 1] = open ? 1 : 0;
-            Send("BTS:" + string.Concat(InputStates.Select(N)));
+            bool sensor;
+            lock (_lock)
+            {
+                InputStates[input - 1] = open ? 1 : 0;
+                sensor = InputTypes[input - 1] == (int)InputType.Sensor;
+            }
+            if (sensor) Send("BTS:" + string.Concat(InputStates.Select(N)));
+            else Send("BTN:" + N(input) + "," + (open ? "1" : "0"));
         }
 
         /// <summary>A button of an RF remote near the module: its code is learned when learnrf is pending.</summary>
