@@ -45,7 +45,7 @@ namespace EvvoNia.HomeManager.Tests
             var m = _net.Module(ip);
             _ctl.Start();
             _net.Udp.Announce(con, ip);
-            FakeNetwork.Wait(() => _ctl.IsOnline(1) && m.Got("VER"));
+            FakeNetwork.Wait(() => _ctl.IsOnline(1) && m.Got("VER") && (_ctl.Module(1).IoConfigured || _ctl.Module(1).Info.IsRf));
             return m;
         }
 
@@ -140,7 +140,6 @@ namespace EvvoNia.HomeManager.Tests
         {
             _ctl.CommandDelay = TimeSpan.FromMilliseconds(100);
             var m = Online();
-            FakeNetwork.Wait(() => _ctl.Module(1).IoConfigured);
             m.Clear();
             var start = DateTime.UtcNow;
             for (int o = 1; o <= 4; o++) _ctl.TurnOn(1, o);
@@ -152,7 +151,6 @@ namespace EvvoNia.HomeManager.Tests
         public void Job05_ComingOnlineQueriesAndConfiguresOnce()
         {
             var m = Online();
-            FakeNetwork.Wait(() => _ctl.Module(1).IoConfigured);
             Assert.Equal(new[] { "STT", "VER" }, m.Commands.Take(2));
             for (int o = 1; o <= 8; o++) Assert.True(m.Got("PCT?," + o));
             Assert.True(m.Got("CFGIN,00000000") && m.Got("CFGAN,0") && m.Got("CFGOUT,8,0"));
@@ -224,7 +222,6 @@ namespace EvvoNia.HomeManager.Tests
         public void Job08_ModuleSettings()
         {
             var m = Online();
-            FakeNetwork.Wait(() => _ctl.Module(1).IoConfigured);
             m.Clear();
             _ctl.SetInputType(1, 3, InputType.InterruptorAntirepique);
             _ctl.SetAnalogType(1, AnalogType.Luminosidade);
