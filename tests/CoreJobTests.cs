@@ -23,8 +23,10 @@ namespace EvvoNia.HomeManager.Tests
 
         internal static HmController NewController(IHmNetwork net, List<string> log)
         {
+            var license = TestLicense.Ok();
             return new HmController(net, l => { lock (log) log.Add(l); })
             {
+                CommandsAllowed = () => license.CommandsAllowed,
                 CommandDelay = TimeSpan.Zero,
                 KeepAlive = TimeSpan.FromSeconds(5),
                 RetryMin = TimeSpan.FromMilliseconds(50),

@@ -19,11 +19,15 @@ namespace EvvoNia.HomeManager.Tests
         public readonly List<string> Events = new List<string>();
         public DispatchingDeviceController Host;
         public HmPlatformDriver Platform;
+        public readonly TestLicenseServer Server;
 
-        public DriverHarness()
+        /// <summary>The driver checks its licence against the test's own server, answering as told.</summary>
+        public DriverHarness(string licence = "ok")
         {
             Environment.SetEnvironmentVariable("HM_BIND_ADDRESS", "127.0.0.1");
             Environment.SetEnvironmentVariable("HM_BROADCAST_ADDRESS", Broadcast);
+            Server = new TestLicenseServer(licence);
+            Environment.SetEnvironmentVariable("HM_LICENSE_URL", Server.Url);
             Modules = new SimulatedModules(Broadcast);
             Create();
         }
@@ -67,6 +71,7 @@ namespace EvvoNia.HomeManager.Tests
         public SimulatedModule StartWithModule(string model = "HM-8R", string ip = "127.0.0.2", string id = "AABBCC112233")
         {
             if (!Platform.Started) Host.Start();
+            FakeNetwork.Wait(() => Platform.License.CommandsAllowed);
             var m = Modules.Start(ip, model, id);
             FakeNetwork.Wait(() => Host.Device("module1") != null && Platform.Controller.IsOnline(1)
                 && (Platform.Controller.Module(1).IoConfigured || Platform.Controller.Module(1).Info.IsRf), 8000);
@@ -77,6 +82,7 @@ namespace EvvoNia.HomeManager.Tests
         {
             Host.Dispose();
             Modules.Dispose();
+            Server.Dispose();
             try { Directory.Delete(Dir, true); } catch (IOException) { }
         }
     }

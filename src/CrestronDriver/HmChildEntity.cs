@@ -67,11 +67,15 @@ namespace EvvoNia.HomeManager.CrestronDriver
             Notify("online", Online);
         }
 
-        /// <summary>True while the licence does not allow commands.</summary>
+        /// <summary>True while the licence does not allow commands; the entity then shows the blocked text.</summary>
         protected bool Blocked()
         {
-            return !Platform.CommandsAllowed();
+            if (Platform.CommandsAllowed()) return false;
+            ShowBlocked();
+            return true;
         }
+
+        protected virtual void ShowBlocked() { }
 
         protected void Set<T>(string id, T value, ref T field)
         {

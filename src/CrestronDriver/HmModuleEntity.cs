@@ -278,6 +278,11 @@ namespace EvvoNia.HomeManager.CrestronDriver
             if (!Controller.Remove(Slot, release, out err)) ActionStatus = ErrorText(err);
         }
 
+        protected override void ShowBlocked()
+        {
+            ActionStatus = S.CommandsBlocked;
+        }
+
         private string ErrorText(string error)
         {
             switch (error)

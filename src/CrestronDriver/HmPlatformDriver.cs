@@ -6,6 +6,7 @@ using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 using Crestron.DeviceDrivers.SDK.EntityModel.Attributes;
+using EvvoNia.Crestron.Licensing;
 using EvvoNia.HomeManager.Core;
 
 namespace EvvoNia.HomeManager.CrestronDriver
@@ -20,6 +21,8 @@ namespace EvvoNia.HomeManager.CrestronDriver
         public const string PlatformId = "HomeManagerIp";
         private const string Manufacturer = "EvvoNia";
         private const string DailyCheckTimer = "dailyCheck";
+        /// <summary>No licence server address ships with the driver: HM_LICENSE_URL names it.</summary>
+        private const string DefaultLicenseUrl = "";
 
         private readonly DriverImplementationResources _resources;
         private readonly string _dataDir;
@@ -39,6 +42,9 @@ namespace EvvoNia.HomeManager.CrestronDriver
             Directory.CreateDirectory(_dataDir);
             Store = new DriverStore(Path.Combine(_dataDir, "store.json"));
             _settings = new SettingsStore(Store, args.InstanceId, Log);
+            License = new LicenseClient(new CreationArgsLicenseHost(args), new HttpLicenseTransport(), Store, _scheduler,
+                Environment.GetEnvironmentVariable("HM_LICENSE_URL") ?? DefaultLicenseUrl, Log);
+            License.VerdictChanged += OnVerdictChanged;
 
             Controller = new HmController(new HmSocketNetwork(), Log) { CommandsAllowed = CommandsAllowed };
             // The stored system is loaded before any configuration, so module IPs apply to it.
@@ -64,9 +70,25 @@ namespace EvvoNia.HomeManager.CrestronDriver
         internal DriverStore Store { get; private set; }
         public Strings S { get; private set; } = Strings.Portuguese;
 
+        public LicenseClient License { get; private set; }
+
+        /// <summary>Only the licence server's Ok allows commands.</summary>
         public bool CommandsAllowed()
         {
-            return true;
+            return License.CommandsAllowed;
+        }
+
+        [EntityProperty(Id = "licenseState", Type = DriverEntityValueType.String)]
+        public string LicenseState
+        {
+            get { return License.CommandsAllowed ? License.Verdict.ToString() : License.Verdict + " - " + S.CommandsBlocked; }
+        }
+
+        [EntityCommand(Id = "checkLicense", FriendlyName = "Check License")]
+        public void CheckLicense()
+        {
+            License.CheckAsync(System.Threading.CancellationToken.None).Wait();
+            NotifyPropertyChanged("licenseState", new DriverEntityValue(LicenseState));
         }
 
         [EntityProperty(Id = "statusText", Type = DriverEntityValueType.String)]
@@ -94,6 +116,11 @@ namespace EvvoNia.HomeManager.CrestronDriver
         [EntityCommandMetadata(Programmable = true)]
         public void Search()
         {
+            if (!CommandsAllowed())
+            {
+                StatusText = S.CommandsBlocked;
+                return;
+            }
             Controller.Search();
         }
 
@@ -134,6 +161,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
         {
             base.Start();
             SyncChildren(Controller.System);
+            License.Start();
             Controller.Start();
             DiscoveryState = string.IsNullOrEmpty(Controller.DiscoveryError) ? S.DiscoveryOn : S.DiscoveryOff;
             ScheduleDailyCheck();
@@ -168,6 +196,13 @@ namespace EvvoNia.HomeManager.CrestronDriver
                 Controller.RequestAllStatus();
                 ScheduleDailyCheck();
             });
+        }
+
+        /// <summary>A new verdict is shown; once it allows commands, the modules are searched for.</summary>
+        private void OnVerdictChanged(LicenseVerdict verdict)
+        {
+            NotifyPropertyChanged("licenseState", new DriverEntityValue(LicenseState));
+            if (verdict == LicenseVerdict.Ok && Started) Controller.Search();
         }
 
         // ---- Zigbee networks
@@ -300,6 +335,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
             lock (_childLock) children = _children.Values.ToList();
             foreach (var child in children) child.Refresh();
             LabelProperties.NotifyAll(NotifyPropertyChanged, S);
+            NotifyPropertyChanged("licenseState", new DriverEntityValue(LicenseState));
             UpdateSummary(Controller.System);
             if (Started) DiscoveryState = string.IsNullOrEmpty(Controller.DiscoveryError) ? S.DiscoveryOn : S.DiscoveryOff;
             foreach (var key in HmZigbee.Keys) NotifyPropertyChanged("zbNet" + key, new DriverEntityValue(Controller.NetworkText(key, S.IsPortuguese)));

@@ -222,6 +222,11 @@ namespace EvvoNia.HomeManager.CrestronDriver
             return false;
         }
 
+        protected override void ShowBlocked()
+        {
+            ActionStatus = S.CommandsBlocked;
+        }
+
         public override void Refresh()
         {
             base.Refresh();

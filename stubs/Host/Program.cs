@@ -1,7 +1,7 @@
 // Stand-in for the Crestron Home control system (no such system runs here): a console host that
 // loads the driver through HomeManagerEntryPoint, applies configuration, lists the devices, reads
 // and sets properties, runs commands and prints every property change, event and log line. It
-// also starts and drives the simulated modules. It is the program's start.
+// also starts and drives the simulated modules and the licence-server stand-in. It is the program's start.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -43,8 +43,10 @@ namespace EvvoNia.HomeManager.Host
             Environment.SetEnvironmentVariable("HM_BIND_ADDRESS", Bind);
             Environment.SetEnvironmentVariable("HM_BROADCAST_ADDRESS", Broadcast);
 
+            using (var license = new LicenseServerStandIn())
             using (var modules = new SimulatedModules(Broadcast))
             {
+                Environment.SetEnvironmentVariable("HM_LICENSE_URL", license.Url);
                 modules.Log += line => Print("[módulo] " + line);
                 var creation = new DriverControllerCreationArgs
                 {
