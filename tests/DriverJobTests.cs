@@ -54,6 +54,7 @@ namespace EvvoNia.HomeManager.Tests
             Assert.Equal("Nenhum módulo - ligue os módulos e toque em Procurar", _h.Value(p, "modulesSummary"));
             _h.StartWithModule();
             FakeNetwork.Wait(() => _h.Value(p, "modulesSummary") == "1 módulo(s), 1 online");
+            Assert.True(_h.Platform.Scheduler.IsRunning("dailyCheck"));
             Assert.StartsWith("Número ", _h.Value(p, "zbNetA"));
             Assert.Equal("Não usada", _h.Value(p, "zbNetB"));
 

@@ -27,7 +27,6 @@ namespace EvvoNia.HomeManager.CrestronDriver
         private readonly DriverImplementationResources _resources;
         private readonly string _dataDir;
         private readonly SettingsStore _settings;
-        private readonly DriverScheduler _scheduler = new DriverScheduler();
         private readonly object _childLock = new object();
         private readonly Dictionary<string, HmChildEntity> _children = new Dictionary<string, HmChildEntity>();
         private string _statusText = string.Empty;
@@ -42,7 +41,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
             Directory.CreateDirectory(_dataDir);
             Store = new DriverStore(Path.Combine(_dataDir, "store.json"));
             _settings = new SettingsStore(Store, args.InstanceId, Log);
-            License = new LicenseClient(new CreationArgsLicenseHost(args), new HttpLicenseTransport(), Store, _scheduler,
+            License = new LicenseClient(new CreationArgsLicenseHost(args), new HttpLicenseTransport(), Store, Scheduler,
                 Environment.GetEnvironmentVariable("HM_LICENSE_URL") ?? DefaultLicenseUrl, Log);
             License.VerdictChanged += OnVerdictChanged;
 
@@ -68,6 +67,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
         public HmController Controller { get; private set; }
         public IConfigurationController ConfigurationController { get { return this; } }
         internal DriverStore Store { get; private set; }
+        internal DriverScheduler Scheduler { get; } = new DriverScheduler();
         public Strings S { get; private set; } = Strings.Portuguese;
 
         public LicenseClient License { get; private set; }
@@ -169,7 +169,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
 
         public override void Stop()
         {
-            _scheduler.Dispose();
+            Scheduler.Dispose();
             Controller.Dispose();
             List<HmChildEntity> children;
             lock (_childLock) children = _children.Values.ToList();
@@ -188,10 +188,10 @@ namespace EvvoNia.HomeManager.CrestronDriver
         /// <summary>The status of every online module, every day at 6:00 local time.</summary>
         private void ScheduleDailyCheck()
         {
-            var now = _scheduler.UtcNow.ToLocalTime();
+            var now = Scheduler.UtcNow.ToLocalTime();
             var next = now.Date.AddHours(6);
             if (next <= now) next = next.AddDays(1);
-            _scheduler.Start(DailyCheckTimer, next - now, false, () =>
+            Scheduler.Start(DailyCheckTimer, next - now, false, () =>
             {
                 Controller.RequestAllStatus();
                 ScheduleDailyCheck();

@@ -102,10 +102,7 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
             : base(id, definition, metadata)
         {
             _handler = handler;
-            ParameterOrder = parameterOrder;
         }
-
-        public string[] ParameterOrder { get; private set; }
 
         public override void Execute(object instance, IDictionary<string, DriverEntityValue> arguments, Action<DriverEntityCommandResult> callback)
         {
@@ -189,7 +186,6 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         private readonly Dictionary<string, (object Instance, PropertyInstance Property)> _properties = new Dictionary<string, (object, PropertyInstance)>();
         private readonly Dictionary<string, (object Instance, CommandInstance Command)> _commands = new Dictionary<string, (object, CommandInstance)>();
         private readonly Dictionary<string, ManuallyRaisedEventInstance> _events = new Dictionary<string, ManuallyRaisedEventInstance>();
-        private readonly Dictionary<string, (object Device, ReflectedDriverEntity Entity)> _managed = new Dictionary<string, (object, ReflectedDriverEntity)>();
 
         protected ReflectedDriverEntity(string controllerId)
         {
@@ -256,15 +252,12 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         /// <summary>Reports a device this platform manages, or its new description; device is of an EntityDataType class.</summary>
         protected void AddManagedDevice(string id, object device, ReflectedDriverEntity entity)
         {
-            lock (_lock) _managed[id] = (device, entity);
             Listener?.ManagedDeviceAdded(this, id, device, entity);
         }
 
         protected void RemoveManagedDevice(string id)
         {
-            bool removed;
-            lock (_lock) removed = _managed.Remove(id);
-            if (removed) Listener?.ManagedDeviceRemoved(this, id);
+            Listener?.ManagedDeviceRemoved(this, id);
         }
 
         public virtual void Start() { Started = true; }
@@ -276,9 +269,6 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         public IList<string> PropertyIds { get { lock (_lock) return _properties.Keys.OrderBy(k => k, StringComparer.Ordinal).ToList(); } }
         public IList<string> CommandIds { get { lock (_lock) return _commands.Keys.OrderBy(k => k, StringComparer.Ordinal).ToList(); } }
         public IList<string> RegisteredEventIds { get { lock (_lock) return _events.Keys.OrderBy(k => k, StringComparer.Ordinal).ToList(); } }
-        public IDictionary<string, (object Device, ReflectedDriverEntity Entity)> ManagedDevices { get { lock (_lock) return new Dictionary<string, (object, ReflectedDriverEntity)>(_managed); } }
-
-        public PropertyInstance Property(string id) { lock (_lock) return _properties.TryGetValue(id, out var p) ? p.Property : null; }
         public CommandInstance Command(string id) { lock (_lock) return _commands.TryGetValue(id, out var c) ? c.Command : null; }
 
         public DriverEntityValue GetValue(string propertyId)

@@ -32,23 +32,18 @@ namespace Crestron.DeviceDrivers.SDK
     /// <summary>The driver's manifest, read from its embedded resource, and the host's log.</summary>
     public sealed class DriverImplementationResources
     {
+        private Action<string> _log;
+
         private DriverImplementationResources() { }
 
         public JsonElement Manifest { get; private set; }
-        public string DataDirectory { get; private set; }
-
-        /// <summary>The configuration item ids the manifest declares.</summary>
-        public IList<string> ConfigurationItems { get; private set; }
-        private Action<string> _log;
 
         public static DriverImplementationResources FromCreationArgs(DriverControllerCreationArgs args, Type entryPoint, string manifestResourceName)
         {
             using (var stream = entryPoint.Assembly.GetManifestResourceStream(manifestResourceName))
             {
                 if (stream == null) throw new FileNotFoundException("manifesto não encontrado: " + manifestResourceName);
-                var manifest = JsonDocument.Parse(stream).RootElement.Clone();
-                var items = manifest.TryGetProperty("configuration", out var c) ? c.EnumerateArray().Select(i => i.GetProperty("id").GetString()).ToList() : new List<string>();
-                return new DriverImplementationResources { Manifest = manifest, ConfigurationItems = items, DataDirectory = args.DataDirectory, _log = args.Log };
+                return new DriverImplementationResources { Manifest = JsonDocument.Parse(stream).RootElement.Clone(), _log = args.Log };
             }
         }
 
