@@ -10,7 +10,7 @@ namespace EvvoNia.HomeManager.Tests
     /// <summary>One test a Core job, driving HmController as the driver does.</summary>
     public sealed class CoreJobTests : IDisposable
     {
-        internal const string Ip = "10.0.0.2";
+        internal const string Ip = "127.0.1.2";
         internal const string Relay = "CON:HM-8R,AABBCC112233,000000,YNNNNNNN";
         private readonly FakeNetwork _net = new FakeNetwork();
         private readonly List<string> _log = new List<string>();
@@ -59,7 +59,7 @@ namespace EvvoNia.HomeManager.Tests
             var system = new HmSystem();
             system.Networks["B"].NetId = "00ABCD";
             system.Networks["B"].Coordinator = "ID1";
-            var m = new HmModule { Slot = 3, Id = "ID1", Model = "HM-RF", Ip = "10.0.0.9", Network = "B", Role = HmZigbee.Coordinator, TemperatureOffset = -2 };
+            var m = new HmModule { Slot = 3, Id = "ID1", Model = "HM-RF", Ip = "127.0.1.9", Network = "B", Role = HmZigbee.Coordinator, TemperatureOffset = -2 };
             m.Blinds.Add(new HmRfBlind { Number = 4, Model = "Fixed 24-bit", Code = "F00A0B0", TravelSeconds = 40, OpenCode = "x" });
             system.Modules.Add(m);
             _ctl.Load(system);
@@ -93,23 +93,23 @@ namespace EvvoNia.HomeManager.Tests
             Assert.Equal(2, _net.Udp.Sent.Count(s => s == "REQCON"));
 
             // The same module at a new address keeps its slot.
-            _net.Module("10.0.0.7");
-            _ctl.HandleAnnouncementAsync(Relay, "10.0.0.7").Wait();
-            Assert.Equal("10.0.0.7", _ctl.Module(1).Ip);
+            _net.Module("127.0.1.7");
+            _ctl.HandleAnnouncementAsync(Relay, "127.0.1.7").Wait();
+            Assert.Equal("127.0.1.7", _ctl.Module(1).Ip);
 
-            _ctl.HandleAnnouncementAsync("CON:XX-99,FFEEDDCCBBAA,000000,", "10.0.0.8").Wait();
+            _ctl.HandleAnnouncementAsync("CON:XX-99,FFEEDDCCBBAA,000000,", "127.0.1.8").Wait();
             Assert.True(Logged("modelo não suportado"));
             _ctl.AcceptNewModules = false;
-            _ctl.HandleAnnouncementAsync("CON:HM-4D,0102030405,000000,", "10.0.0.9").Wait();
+            _ctl.HandleAnnouncementAsync("CON:HM-4D,0102030405,000000,", "127.0.1.9").Wait();
             Assert.Single(_ctl.System.Modules);
         }
 
         [Fact]
         public void Job03_ModulesAddedAndDroppedByIp()
         {
-            _ctl.SetManualIps(new[] { " 10.0.0.5 ", "10.0.0.6", "", "10.0.0.6" });
-            Assert.Equal(new[] { "10.0.0.5", "10.0.0.6" }, _ctl.System.Modules.Select(m => m.Ip));
-            _ctl.HandleAnnouncementAsync("CON:HM-4D,0102030405,000000,", "10.0.0.6").Wait();
+            _ctl.SetManualIps(new[] { " 127.0.1.5 ", "127.0.1.6", "", "127.0.1.6" });
+            Assert.Equal(new[] { "127.0.1.5", "127.0.1.6" }, _ctl.System.Modules.Select(m => m.Ip));
+            _ctl.HandleAnnouncementAsync("CON:HM-4D,0102030405,000000,", "127.0.1.6").Wait();
             var named = _ctl.Module(2);
             Assert.Equal(("0102030405", "HM-4D", 4), (named.Id, named.Model, named.Inputs.Count));
 
@@ -266,11 +266,11 @@ namespace EvvoNia.HomeManager.Tests
             Assert.Equal(1, _ctl.ReplacingSlot);
             FakeNetwork.Wait(() => !_ctl.IsOnline(1));
 
-            var fresh = _net.Module("10.0.0.3");
-            _net.Udp.Announce("CON:HM-8R,998877665544,000000,NNNNNNNN", "10.0.0.3");
+            var fresh = _net.Module("127.0.1.3");
+            _net.Udp.Announce("CON:HM-8R,998877665544,000000,NNNNNNNN", "127.0.1.3");
             FakeNetwork.Wait(() => _ctl.IsOnline(1) && fresh.Got("CFGIN,00000000"));
             var m = _ctl.Module(1);
-            Assert.Equal(("998877665544", "10.0.0.3", 2), (m.Id, m.Ip, m.RelayBlinds[0].Pair));
+            Assert.Equal(("998877665544", "127.0.1.3", 2), (m.Id, m.Ip, m.RelayBlinds[0].Pair));
             Assert.Single(_ctl.System.Modules);
             Assert.Null(_ctl.ReplacingSlot);
         }
@@ -373,8 +373,8 @@ namespace EvvoNia.HomeManager.Tests
         public void Job15_ModuleZigbeeChosenAndMembersRejoined()
         {
             var coord = Online();
-            var member = _net.Module("10.0.0.3");
-            _net.Udp.Announce("CON:HM-4D,0102030405,000000,NNNN", "10.0.0.3");
+            var member = _net.Module("127.0.1.3");
+            _net.Udp.Announce("CON:HM-4D,0102030405,000000,NNNN", "127.0.1.3");
             FakeNetwork.Wait(() => _ctl.IsOnline(2));
 
             Assert.True(_ctl.SetModuleZigbee(1, "B", null, out _));
