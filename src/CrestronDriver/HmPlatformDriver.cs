@@ -282,23 +282,26 @@ namespace EvvoNia.HomeManager.CrestronDriver
                     var online = Controller.IsOnline(m.Slot);
                     wanted.Add(ModuleId(m.Slot));
                     if (_children.TryGetValue(ModuleId(m.Slot), out var existing)) ((HmModuleEntity)existing).ApplyModule(m);
-                    else Add(new HmModuleEntity(ModuleId(m.Slot), m, this, _resources, _dataDir), DeviceUxCategory.Other, m);
+                    else Add(new HmModuleEntity(ModuleId(m.Slot), m, this, _resources, _dataDir));
+                    Report(_children[ModuleId(m.Slot)], DeviceUxCategory.Other, m);
 
                     foreach (var b in m.Blinds)
                     {
                         var id = RfShadeId(m.Slot, b.Number);
                         wanted.Add(id);
                         if (_children.TryGetValue(id, out var shade)) ((HmRfShadeEntity)shade).ApplyBlind(m, b);
-                        else Add(new HmRfShadeEntity(id, m, b, this, _resources, _dataDir), DeviceUxCategory.Shade, m);
+                        else Add(new HmRfShadeEntity(id, m, b, this, _resources, _dataDir));
                         _children[id].SetOnline(online);
+                        Report(_children[id], DeviceUxCategory.Shade, m);
                     }
                     foreach (var b in m.RelayBlinds)
                     {
                         var id = RelayShadeId(m.Slot, b.Pair);
                         wanted.Add(id);
                         if (_children.TryGetValue(id, out var shade)) ((HmRelayShadeEntity)shade).ApplyBlind(m, b);
-                        else Add(new HmRelayShadeEntity(id, m, b, this, _resources, _dataDir), DeviceUxCategory.Shade, m);
+                        else Add(new HmRelayShadeEntity(id, m, b, this, _resources, _dataDir));
                         _children[id].SetOnline(online);
+                        Report(_children[id], DeviceUxCategory.Shade, m);
                     }
                 }
                 foreach (var id in _children.Keys.Where(k => !wanted.Contains(k)).ToList())
@@ -314,10 +317,15 @@ namespace EvvoNia.HomeManager.CrestronDriver
             foreach (var key in HmZigbee.Keys) NotifyPropertyChanged("zbNet" + key, new DriverEntityValue(Controller.NetworkText(key, S.IsPortuguese)));
         }
 
-        private void Add(HmChildEntity child, DeviceUxCategory category, HmModule module)
+        private void Add(HmChildEntity child)
         {
             _children[child.ControllerId] = child;
             if (Started) child.Start();
+        }
+
+        /// <summary>Reports the device, or its description again, since the label, model or serial may have changed.</summary>
+        private void Report(HmChildEntity child, DeviceUxCategory category, HmModule module)
+        {
             AddManagedDevice(child.ControllerId, new PlatformManagedDevice(category, child.DeviceLabel, Manufacturer, module.Model, module.Serial), child);
         }
 
@@ -336,9 +344,9 @@ namespace EvvoNia.HomeManager.CrestronDriver
             foreach (var child in children) child.Refresh();
             LabelProperties.NotifyAll(NotifyPropertyChanged, S);
             NotifyPropertyChanged("licenseState", new DriverEntityValue(LicenseState));
-            UpdateSummary(Controller.System);
             if (Started) DiscoveryState = string.IsNullOrEmpty(Controller.DiscoveryError) ? S.DiscoveryOn : S.DiscoveryOff;
-            foreach (var key in HmZigbee.Keys) NotifyPropertyChanged("zbNet" + key, new DriverEntityValue(Controller.NetworkText(key, S.IsPortuguese)));
+            // The devices are described again, and the summary and network lines are shown, in the new language.
+            lock (_childLock) SyncChildren(Controller.System);
         }
 
         private void Set<T>(string id, T value, ref T field)
