@@ -88,7 +88,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
         public void CheckLicense()
         {
             License.CheckAsync(System.Threading.CancellationToken.None).Wait();
-            NotifyPropertyChanged("licenseState", new DriverEntityValue(LicenseState));
+            NotifyLicenseState();
         }
 
         [EntityProperty(Id = "statusText", Type = DriverEntityValueType.String)]
@@ -163,7 +163,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
             SyncChildren(Controller.System);
             License.Start();
             Controller.Start();
-            DiscoveryState = string.IsNullOrEmpty(Controller.DiscoveryError) ? S.DiscoveryOn : S.DiscoveryOff;
+            DiscoveryState = DiscoveryText;
             ScheduleDailyCheck();
         }
 
@@ -201,7 +201,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
         /// <summary>A new verdict is shown; once it allows commands, the modules are searched for.</summary>
         private void OnVerdictChanged(LicenseVerdict verdict)
         {
-            NotifyPropertyChanged("licenseState", new DriverEntityValue(LicenseState));
+            NotifyLicenseState();
             if (verdict == LicenseVerdict.Ok && Started) Controller.Search();
         }
 
@@ -343,11 +343,15 @@ namespace EvvoNia.HomeManager.CrestronDriver
             lock (_childLock) children = _children.Values.ToList();
             foreach (var child in children) child.Refresh();
             LabelProperties.NotifyAll(NotifyPropertyChanged, S);
-            NotifyPropertyChanged("licenseState", new DriverEntityValue(LicenseState));
-            if (Started) DiscoveryState = string.IsNullOrEmpty(Controller.DiscoveryError) ? S.DiscoveryOn : S.DiscoveryOff;
+            NotifyLicenseState();
+            if (Started) DiscoveryState = DiscoveryText;
             // The devices are described again, and the summary and network lines are shown, in the new language.
             lock (_childLock) SyncChildren(Controller.System);
         }
+
+        private string DiscoveryText { get { return string.IsNullOrEmpty(Controller.DiscoveryError) ? S.DiscoveryOn : S.DiscoveryOff; } }
+
+        private void NotifyLicenseState() { NotifyPropertyChanged("licenseState", new DriverEntityValue(LicenseState)); }
 
         private void Set<T>(string id, T value, ref T field)
         {
