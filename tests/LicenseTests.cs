@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -11,10 +12,9 @@ using Xunit;
 
 namespace EvvoNia.HomeManager.Tests
 {
-    /// <summary>The test's own licence pieces: a transport that answers as told, and memory store and scheduler.</summary>
-    internal sealed class TestLicense : ILicenseHost, ILicenseTransport, ILicenseStore, ILicenseScheduler
+    /// <summary>The test's own licence pieces: a transport that answers as told, and a memory scheduler.</summary>
+    internal sealed class TestLicense : ILicenseHost, ILicenseTransport, ILicenseScheduler
     {
-        public readonly Dictionary<string, string> Values = new Dictionary<string, string>();
         public readonly List<string> Timers = new List<string>();
         public readonly List<string> Urls = new List<string>();
         public Func<LicenseHttpResponse> Answer = () => new LicenseHttpResponse(200, "ok");
@@ -31,15 +31,13 @@ namespace EvvoNia.HomeManager.Tests
             return Task.FromResult(Answer());
         }
 
-        public string Get(string key) { return Values.TryGetValue(key, out var v) ? v : null; }
-        public void Set(string key, string value) { Values[key] = value; }
         public void Start(string name, TimeSpan interval, bool repeat, Action callback) { Timers.Add(name); }
         public void Stop(string name) { Timers.Remove(name); }
         public bool IsRunning(string name) { return Timers.Contains(name); }
         public DateTime UtcNow { get { return new DateTime(2026, 12, 15, 0, 0, 0, DateTimeKind.Utc); } }
         public void Dispose() { }
 
-        public LicenseClient Client() { return new LicenseClient(this, this, this, this, "http://licenca.test/check", null); }
+        public LicenseClient Client() { return new LicenseClient(this, this, this, "http://licenca.test/check", null); }
 
         /// <summary>A client the server answered Ok, as the tests that drive commands begin behind it.</summary>
         public static LicenseClient Ok()
@@ -118,10 +116,18 @@ namespace EvvoNia.HomeManager.Tests
             Assert.Equal(LicenseVerdict.Revoked, client.CheckAsync(CancellationToken.None).Result);
             Assert.Equal(new[] { LicenseVerdict.Ok, LicenseVerdict.Pending, LicenseVerdict.Revoked }, changes);
 
-            // A restart finds what was known; a stored text that is no verdict is Unknown.
-            Assert.Equal(LicenseVerdict.Revoked, t.Client().Verdict);
-            t.Values[LicenseClient.VerdictKey] = "5";
-            Assert.Equal(LicenseVerdict.Unknown, t.Client().Verdict);
+            // A restart knows nothing, whatever the driver's store holds, until its server answers.
+            using (var h = new DriverHarness())
+            {
+                h.Host.Dispose();
+                File.WriteAllText(Path.Combine(h.Dir, "store.json"), "{\"license.verdict\":\"Ok\"}");
+                h.Create();
+                Assert.Equal(LicenseVerdict.Unknown, h.Platform.License.Verdict);
+                h.Run(HmPlatformDriver.PlatformId, "search");
+                Assert.Equal("comandos bloqueados (licença)", h.Value(HmPlatformDriver.PlatformId, "statusText"));
+                h.Host.Start();
+                FakeNetwork.Wait(() => h.Platform.License.CommandsAllowed);
+            }
         }
 
         [Fact]

@@ -41,7 +41,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
             Directory.CreateDirectory(_dataDir);
             Store = new DriverStore(Path.Combine(_dataDir, "store.json"));
             _settings = new SettingsStore(Store, args.InstanceId, Log);
-            License = new LicenseClient(new CreationArgsLicenseHost(args), new HttpLicenseTransport(), Store, Scheduler,
+            License = new LicenseClient(new CreationArgsLicenseHost(args), new HttpLicenseTransport(), Scheduler,
                 Environment.GetEnvironmentVariable("HM_LICENSE_URL") ?? DefaultLicenseUrl, Log);
             License.VerdictChanged += OnVerdictChanged;
 

@@ -5,10 +5,10 @@ using System.Threading.Tasks;
 namespace EvvoNia.Crestron.Licensing
 {
     /// <summary>
-    /// The licence check: asks the server with the host's identity, keeps the verdict in the
-    /// store so it stands across a restart, checks again periodically and tells its owner when
-    /// the verdict changes. Only the server's Ok allows commands; a server that does not answer
-    /// changes nothing that was known.
+    /// The licence check: asks the server with the host's identity, checks again periodically and
+    /// tells its owner when the verdict changes. Only the server's Ok in this run allows commands:
+    /// every start begins Unknown, and a server that does not answer changes nothing that was
+    /// known in this run.
     /// </summary>
     /// <remarks>
     /// The server answers a GET with the identity in the query: HTTP 200 with "ok", "pending" or
@@ -16,14 +16,11 @@ namespace EvvoNia.Crestron.Licensing
     /// </remarks>
     public sealed class LicenseClient : IDisposable
     {
-        public const string VerdictKey = "license.verdict";
-        public const string CheckedKey = "license.checked";
         public const string TimerName = "license";
         public static readonly TimeSpan CheckInterval = TimeSpan.FromHours(1);
 
         private readonly ILicenseHost _host;
         private readonly ILicenseTransport _transport;
-        private readonly ILicenseStore _store;
         private readonly ILicenseScheduler _scheduler;
         private readonly string _serverUrl;
         private readonly Action<string> _log;
@@ -32,16 +29,13 @@ namespace EvvoNia.Crestron.Licensing
 
         public event Action<LicenseVerdict> VerdictChanged;
 
-        public LicenseClient(ILicenseHost host, ILicenseTransport transport, ILicenseStore store, ILicenseScheduler scheduler, string serverUrl, Action<string> log)
+        public LicenseClient(ILicenseHost host, ILicenseTransport transport, ILicenseScheduler scheduler, string serverUrl, Action<string> log)
         {
             _host = host;
             _transport = transport;
-            _store = store;
             _scheduler = scheduler;
             _serverUrl = serverUrl ?? string.Empty;
             _log = log;
-            LicenseVerdict stored;
-            _verdict = Enum.TryParse(store.Get(VerdictKey) ?? string.Empty, out stored) && Enum.IsDefined(typeof(LicenseVerdict), stored) ? stored : LicenseVerdict.Unknown;
         }
 
         public LicenseVerdict Verdict { get { lock (_lock) return _verdict; } }
@@ -75,8 +69,6 @@ namespace EvvoNia.Crestron.Licensing
                 changed = _verdict != answer.Value;
                 _verdict = answer.Value;
             }
-            _store.Set(VerdictKey, answer.Value.ToString());
-            _store.Set(CheckedKey, _scheduler.UtcNow.ToString("o", System.Globalization.CultureInfo.InvariantCulture));
             Log("Licença: " + answer.Value);
             if (changed) VerdictChanged?.Invoke(answer.Value);
             return answer.Value;
