@@ -41,13 +41,14 @@ namespace EvvoNia.HomeManager.Tests
 
         public void Dispose() { _ctl.Dispose(); }
 
-        /// <summary>Starts the controller and brings one module online through its CON.</summary>
+        /// <summary>Starts the controller and brings one module online through its CON, until the module got all that coming online sends.</summary>
         private FakeModule Online(string con = Relay, string ip = Ip)
         {
             var m = _net.Module(ip);
             _ctl.Start();
             _net.Udp.Announce(con, ip);
-            FakeNetwork.Wait(() => _ctl.IsOnline(1) && m.Got("VER") && (_ctl.Module(1).IoConfigured || _ctl.Module(1).Info.IsRf));
+            FakeNetwork.Wait(() => _ctl.IsOnline(1) && m.Got("VER") && (_ctl.Module(1).Info.IsRf
+                || _ctl.Module(1).IoConfigured && m.Only("CFGOUT," + _ctl.Module(1).Info.Outputs + ",").Length == 1));
             return m;
         }
 
@@ -145,7 +146,7 @@ namespace EvvoNia.HomeManager.Tests
             m.Clear();
             var start = DateTime.UtcNow;
             for (int o = 1; o <= 4; o++) _ctl.TurnOn(1, o);
-            FakeNetwork.Wait(() => m.Commands.Length == 4);
+            FakeNetwork.Wait(() => m.Only("OUT,").Length == 4);
             Assert.True(DateTime.UtcNow - start >= TimeSpan.FromMilliseconds(280));
         }
 
@@ -216,8 +217,9 @@ namespace EvvoNia.HomeManager.Tests
             Assert.True(_ctl.StopRamp(1, 2));
             Assert.True(_ctl.Pulse(1, 4, 500));
             Assert.False(_ctl.SetLevel(1, 5, 10));
-            FakeNetwork.Wait(() => m.Commands.Length == 7);
-            Assert.Equal(new[] { "OUT,2,40,4", "OUT,2,60,0", "OUT,1,100,4", "OUT,1,0,4", "TGL,3", "STOP,2", "PULSE,4,500" }, m.Commands);
+            var outputCommands = new[] { "OUT,", "TGL,", "STOP,", "PULSE," };
+            FakeNetwork.Wait(() => m.Only(outputCommands).Length == 7);
+            Assert.Equal(new[] { "OUT,2,40,4", "OUT,2,60,0", "OUT,1,100,4", "OUT,1,0,4", "TGL,3", "STOP,2", "PULSE,4,500" }, m.Only(outputCommands));
         }
 
         [Fact]
@@ -229,14 +231,14 @@ namespace EvvoNia.HomeManager.Tests
             _ctl.SetAnalogType(1, AnalogType.Luminosidade);
             _ctl.SetTemperatureOffset(1, 25);
             _ctl.SetOutputInit(1, 2, OutputInitState.Desligado);
-            FakeNetwork.Wait(() => m.Commands.Length == 4);
-            Assert.Equal(new[] { "CFGIN,00400000", "CFGAN,3", "STT", "CFGOUT,2,2" }, m.Commands);
+            FakeNetwork.Wait(() => m.Only("CFG", "STT").Length == 4);
+            Assert.Equal(new[] { "CFGIN,00400000", "CFGAN,3", "STT", "CFGOUT,2,2" }, m.Only("CFG", "STT"));
             Assert.Equal(10, _ctl.Module(1).TemperatureOffset);
 
             m.Clear();
             _ctl.ResendConfiguration(1);
             FakeNetwork.Wait(() => m.Got("CFGOUT,8,0"));
-            Assert.Equal("CFGIN,00400000", m.Commands[0]);
+            Assert.Equal("CFGIN,00400000", m.Only("CFG")[0]);
             Assert.True(_ctl.Module(1).IoConfigured);
         }
 
@@ -246,14 +248,14 @@ namespace EvvoNia.HomeManager.Tests
             var m = Online();
             m.Clear();
             Assert.True(_ctl.ApplyDefaultIo(1));
-            FakeNetwork.Wait(() => m.Commands.Length == 8);
-            Assert.Equal("MEM,0,01T01", m.Commands[0]);
+            FakeNetwork.Wait(() => m.Only("MEM,").Length == 8);
+            Assert.Equal("MEM,0,01T01", m.Only("MEM,")[0]);
             Assert.True(_ctl.Module(1).DefaultIo);
 
             m.Clear();
             Assert.True(_ctl.ClearMemory(1));
-            FakeNetwork.Wait(() => m.Commands.Length == HmProtocol.MemoryBlocks);
-            Assert.Equal("MEM,7,", m.Commands[7]);
+            FakeNetwork.Wait(() => m.Only("MEM,").Length == HmProtocol.MemoryBlocks);
+            Assert.Equal("MEM,7,", m.Only("MEM,")[7]);
             Assert.False(_ctl.Module(1).DefaultIo);
         }
 
@@ -328,8 +330,8 @@ namespace EvvoNia.HomeManager.Tests
             m.Clear();
             Assert.True(_ctl.BlindCommand(1, 1, RfAction.Program));
             Assert.True(_ctl.BlindCommand(1, 1, RfAction.Close));
-            FakeNetwork.Wait(() => m.Commands.Length == 2);
-            Assert.Equal(new[] { "RF," + code + ":P", "RF," + code + ":C" }, m.Commands);
+            FakeNetwork.Wait(() => m.Only("RF,").Length == 2);
+            Assert.Equal(new[] { "RF," + code + ":P", "RF," + code + ":C" }, m.Only("RF,"));
 
             Assert.True(_ctl.SetBlindModel(1, 1, HmRfModel.Generic));
             Assert.False(_ctl.BlindCommand(1, 1, RfAction.Open));

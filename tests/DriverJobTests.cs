@@ -117,8 +117,7 @@ namespace EvvoNia.HomeManager.Tests
             _h.Run(s, "learnClose");
             Assert.Equal("Aperte o botão fechar do controle perto do módulo", _h.Value(s, "actionStatus"));
             FakeNetwork.Wait(() => _h.Platform.Controller.Learning != null);
-            Thread.Sleep(100);
-            m.PressRemote("C0FFEE");
+            FakeNetwork.Wait(() => m.PressRemote("C0FFEE"));
             FakeNetwork.Wait(() => _h.Value(s, "actionStatus") == "Código de fechar aprendido");
             _h.Run(s, "close");
             FakeNetwork.Wait(() => { lock (m.RfSent) return m.RfSent.Contains("C0FFEE"); });

@@ -59,13 +59,18 @@ namespace EvvoNia.HomeManager.Tests
             _h.Run("module1", "setPair1Mode", "Blind");
             const string s = "relayshade1-1";
             _h.Run(s, "setTravelSeconds", 5.0);
+            var clock = System.Diagnostics.Stopwatch.StartNew();
             _h.Run(s, "open");
+            var opened = clock.Elapsed;
             FakeNetwork.Wait(() => m.Levels[0] == 100);
             Thread.Sleep(1000);
+            var stopping = clock.Elapsed;
             _h.Run(s, "stop");
+            var stopped = clock.Elapsed;
             FakeNetwork.Wait(() => m.Levels[0] == 0);
+            // The time between open and stop over the 5 s travel: each 50 ms is 1%.
             var position = double.Parse(_h.Value(s, "position"), System.Globalization.CultureInfo.InvariantCulture);
-            Assert.InRange(position, 15, 35);
+            Assert.InRange(position, Math.Floor((stopping - opened).TotalMilliseconds / 50), Math.Ceiling(stopped.TotalMilliseconds / 50));
             Assert.Equal("Aberta " + position + "%", _h.Value(s, "tileStatus"));
 
             // A middle target is reached by time and then stopped.

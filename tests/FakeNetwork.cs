@@ -88,6 +88,8 @@ namespace EvvoNia.HomeManager.Tests
         public void Drop() { _current?.Push(null); }
         public void Clear() { lock (_commands) _commands.Clear(); }
         public bool Got(string command) { return Commands.Contains(command); }
+        /// <summary>The commands received that start with one of the prefixes, in order.</summary>
+        public string[] Only(params string[] prefixes) { return Commands.Where(c => prefixes.Any(c.StartsWith)).ToArray(); }
     }
 
     internal sealed class FakeStream : Stream

@@ -34,6 +34,9 @@ namespace EvvoNia.HomeManager.Host
         /// <summary>Where the modules announce themselves: the sender of the last datagram, else HM_BIND_ADDRESS.</summary>
         internal IPEndPoint Driver { get; private set; }
 
+        /// <summary>After Dispose no module powers on again, not even one whose restart was pending.</summary>
+        internal bool Closed { get { return _cts.IsCancellationRequested; } }
+
         public SimulatedModules(string broadcastAddress)
         {
             var bind = Environment.GetEnvironmentVariable("HM_BIND_ADDRESS");
@@ -127,7 +130,7 @@ namespace EvvoNia.HomeManager.Host
         {
             lock (_lock)
             {
-                if (Powered) return;
+                if (Powered || _network.Closed) return;
                 Powered = true;
                 for (int o = 0; o < Levels.Length; o++)
                     if (OutputInit[o] != (int)OutputInitState.UltimoEstado) Levels[o] = OutputInit[o] == (int)OutputInitState.Ligado ? 100 : 0;
@@ -180,13 +183,14 @@ namespace EvvoNia.HomeManager.Host
             else Send("BTN:" + N(input) + "," + (open ? "1" : "0"));
         }
 
-        /// <summary>A button of an RF remote near the module: its code is learned when learnrf is pending.</summary>
-        public void PressRemote(string code)
+        /// <summary>A button of an RF remote near the module: its code is learned, and true returned, when learnrf is pending.</summary>
+        public bool PressRemote(string code)
         {
             bool learning;
             lock (_lock) { learning = _learning; _learning = false; }
             if (learning) Send("RFL:" + code);
             else _network.Write(Ip + ": código RF " + code + " ignorado (sem aprendizado)");
+            return learning;
         }
 
         // ---- UDP
