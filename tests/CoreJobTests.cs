@@ -178,6 +178,19 @@ namespace EvvoNia.HomeManager.Tests
         }
 
         [Fact]
+        public void Job05_AnnouncementBeforeTheVersionReplySetsUpAModuleAddedByIp()
+        {
+            var m = _net.Module(Ip);
+            _ctl.SetManualIps(new[] { Ip });
+            _ctl.Start();
+            FakeNetwork.Wait(() => m.Got("VER"));
+            _ctl.HandleAnnouncementAsync("CON:HM-4D,0102030405,000000,YNNN", Ip).Wait();
+            Assert.Equal(100, _ctl.Level(1, 1));
+            m.Say("VER:HM-4D,2.1");
+            FakeNetwork.Wait(() => m.Got("PCT?,4") && m.Got("CFGIN,0000"));
+        }
+
+        [Fact]
         public void Job06_ReportsReachStateAndEvents()
         {
             var outputs = new List<(int, int, int)>();

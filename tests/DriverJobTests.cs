@@ -36,6 +36,8 @@ namespace EvvoNia.HomeManager.Tests
             Assert.Equal("Modules", _h.Value(HmPlatformDriver.PlatformId, "lblModules"));
             Assert.False(_h.Platform.Controller.AcceptNewModules);
             Assert.Equal(RampRate.MuitoLento, _h.Platform.Controller.DimmerRamp);
+            _h.Configure("dimmerRamp", "-200");
+            Assert.Equal(RampRate.Instantaneo, _h.Platform.Controller.DimmerRamp);
             Assert.Equal(2, _h.DeviceIds.Count(d => d.StartsWith("module")));
 
             _h.Host.Start();

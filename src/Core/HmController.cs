@@ -228,6 +228,7 @@ namespace EvvoNia.HomeManager.Core
 
             bool changed = false;
             bool added = false;
+            bool modelSet = false;
             string zigbeeCommand = null;
             HmModule module;
             int replacedSlot = 0;
@@ -244,6 +245,9 @@ namespace EvvoNia.HomeManager.Core
                         module.Id = con.ModuleId;
                         module.Model = info.Name;
                         module.Normalize();
+                        // Sized for the model here, since the version reply will find it already set.
+                        EnsureState(module);
+                        modelSet = true;
                         changed = true;
                     }
                     else
@@ -314,6 +318,9 @@ namespace EvvoNia.HomeManager.Core
             {
                 Connect(module.Slot, module.Ip);
                 ApplyAnnouncedOutputs(module.Slot, con.Outputs);
+                // A module already online is queried and configured again for its model, after
+                // OnlineDelay as on a connect.
+                if (modelSet && IsOnline(module.Slot)) OnLinkChanged(module.Slot, true);
                 if (replacedSlot != 0) RaiseActivity("replaced:" + module.Name);
             }
             else
@@ -847,10 +854,10 @@ namespace EvvoNia.HomeManager.Core
                 if (rec.Manual) _manualIps.Remove(rec.Ip);
                 if (_replacingSlot == slot) _replacingSlot = null;
             }
-            // sai da rede Zigbee antes de soltar o socket
+            // solta o socket antes de sair da rede Zigbee pela conexão avulsa
+            Disconnect(slot, true);
             if (releaseZigbee && !string.IsNullOrEmpty(rec.Ip))
                 _ = SendOneShotAsync(rec.Ip, HmProtocol.ResetZigbee());
-            Disconnect(slot, true);
             Log("Módulo excluído: " + rec.Name);
             RaiseSystem();
             return true;

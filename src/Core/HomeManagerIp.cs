@@ -132,6 +132,7 @@ namespace EvvoNia.HomeManager.Core
 
             lock (_lock)
             {
+                if (_disposed) return;
                 _host = host ?? string.Empty;
                 _cts = new CancellationTokenSource();
                 var token = _cts.Token;

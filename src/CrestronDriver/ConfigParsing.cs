@@ -59,8 +59,9 @@ namespace EvvoNia.HomeManager.CrestronDriver
                 case "slow": return RampRate.Lento;
                 case "veryslow": return RampRate.MuitoLento;
             }
-            // Punctuation is already stripped, so "1.5" is read as 15 ms and "-200" as 200 ms.
-            return int.TryParse(normalized, NumberStyles.Integer, CultureInfo.InvariantCulture, out var milliseconds) ? HmProtocol.RateFromMilliseconds(milliseconds) : fallback;
+            // Milliseconds are read from the text as given, so "-200" stays negative and a decimal
+            // such as "1.5" keeps the fallback.
+            return int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var milliseconds) ? HmProtocol.RateFromMilliseconds(milliseconds) : fallback;
         }
     }
 }
