@@ -56,29 +56,29 @@ namespace EvvoNia.HomeManager.CrestronDriver
                 // A for loop shares one variable across all iterations, so each closure needs its
                 // own copy. Without it, every lambda would see i == MaxInputs and index past the
                 // arrays.
-                int slot = i;
+                int index = i;
                 string n = (i + 1).ToString(CultureInfo.InvariantCulture);
                 _inLabels[i] = string.Empty;
                 _inLast[i] = string.Empty;
                 AddProperty(this, "in" + n + "Label",
-                    DynamicDefinitions.Text(e => ((HmModuleEntity)e)._inLabels[slot]));
+                    DynamicDefinitions.Text(e => ((HmModuleEntity)e)._inLabels[index]));
                 AddProperty(this, "in" + n + "Visible",
-                    DynamicDefinitions.Flag(e => slot < ((HmModuleEntity)e)._module.Inputs.Count));
+                    DynamicDefinitions.Flag(e => index < ((HmModuleEntity)e)._module.Inputs.Count));
                 // Inputs are passed on 1-based.
                 AddCommand(this, "setIn" + n + "Type",
-                    DynamicDefinitions.Setter("setIn" + n + "Type", v => SetInputType(slot + 1, v)));
+                    DynamicDefinitions.Setter("setIn" + n + "Type", v => SetInputType(index + 1, v)));
             }
             for (int i = 0; i < MaxOutputs; i++)
             {
-                int slot = i;
+                int index = i;
                 string n = (i + 1).ToString(CultureInfo.InvariantCulture);
                 _outLabels[i] = string.Empty;
                 AddProperty(this, "out" + n + "Label",
-                    DynamicDefinitions.Text(e => ((HmModuleEntity)e)._outLabels[slot]));
+                    DynamicDefinitions.Text(e => ((HmModuleEntity)e)._outLabels[index]));
                 AddProperty(this, "out" + n + "Visible",
-                    DynamicDefinitions.Flag(e => slot < ((HmModuleEntity)e)._module.OutputInit.Count));
+                    DynamicDefinitions.Flag(e => index < ((HmModuleEntity)e)._module.OutputInit.Count));
                 AddCommand(this, "setOut" + n + "Init",
-                    DynamicDefinitions.Setter("setOut" + n + "Init", v => SetOutputInit(slot + 1, v)));
+                    DynamicDefinitions.Setter("setOut" + n + "Init", v => SetOutputInit(index + 1, v)));
             }
             for (int p = 1; p <= MaxPairs; p++)
             {
@@ -335,16 +335,16 @@ namespace EvvoNia.HomeManager.CrestronDriver
         private void SetPairMode(int pair, string value)
         {
             if (Blocked()) { Refresh(); return; }
-            string playback = value ?? string.Empty;
+            string mode = value ?? string.Empty;
             // This accepts the selector key, or display text starting with any of these prefixes,
             // ignoring case. Anything unrecognised republishes the current mode.
-            bool blind = playback.Trim().Equals("Blind", StringComparison.OrdinalIgnoreCase)
-                || playback.Trim().StartsWith("Cort", StringComparison.OrdinalIgnoreCase)
-                || playback.Trim().StartsWith("Curt", StringComparison.OrdinalIgnoreCase);
-            bool lights = playback.Trim().Equals("Lights", StringComparison.OrdinalIgnoreCase)
-                || playback.Trim().StartsWith("Luz", StringComparison.OrdinalIgnoreCase)
-                || playback.Trim().StartsWith("Duas", StringComparison.OrdinalIgnoreCase)
-                || playback.Trim().StartsWith("Two", StringComparison.OrdinalIgnoreCase);
+            bool blind = mode.Trim().Equals("Blind", StringComparison.OrdinalIgnoreCase)
+                || mode.Trim().StartsWith("Cort", StringComparison.OrdinalIgnoreCase)
+                || mode.Trim().StartsWith("Curt", StringComparison.OrdinalIgnoreCase);
+            bool lights = mode.Trim().Equals("Lights", StringComparison.OrdinalIgnoreCase)
+                || mode.Trim().StartsWith("Luz", StringComparison.OrdinalIgnoreCase)
+                || mode.Trim().StartsWith("Duas", StringComparison.OrdinalIgnoreCase)
+                || mode.Trim().StartsWith("Two", StringComparison.OrdinalIgnoreCase);
             // If both tests matched, blind would win.
             if (blind || lights) Controller.SetRelayBlind(Slot, pair, blind);
             else Refresh();
@@ -536,25 +536,25 @@ namespace EvvoNia.HomeManager.CrestronDriver
             {
                 for (int i = 0; i < MaxInputs; i++)
                 {
-                    int slot = i;
+                    int index = i;
                     AddProperty(this, "in" + (i + 1).ToString(CultureInfo.InvariantCulture) + "Type",
                         DynamicDefinitions.Selector("Input " + (i + 1).ToString(CultureInfo.InvariantCulture),
-                            inputTypes, e => slot < ((HmModuleEntity)e)._module.Inputs.Count
-                                ? ((HmModuleEntity)e)._module.Inputs[slot].ToString()
+                            inputTypes, e => index < ((HmModuleEntity)e)._module.Inputs.Count
+                                ? ((HmModuleEntity)e)._module.Inputs[index].ToString()
                                 : InputType.Pulsador.ToString()));
                 }
                 for (int i = 0; i < MaxOutputs; i++)
                 {
-                    int slot = i;
+                    int index = i;
                     AddProperty(this, "out" + (i + 1).ToString(CultureInfo.InvariantCulture) + "Init",
                         DynamicDefinitions.Selector("Output " + (i + 1).ToString(CultureInfo.InvariantCulture),
-                            initStates, e => slot < ((HmModuleEntity)e)._module.OutputInit.Count
-                                ? ((HmModuleEntity)e)._module.OutputInit[slot].ToString()
+                            initStates, e => index < ((HmModuleEntity)e)._module.OutputInit.Count
+                                ? ((HmModuleEntity)e)._module.OutputInit[index].ToString()
                                 : OutputInitState.UltimoEstado.ToString()));
                 }
                 AddProperty(this, "analogType",
                     DynamicDefinitions.Selector("Analog Input", analogTypes, e => ((HmModuleEntity)e)._module.Analog.ToString()));
-                var playbackChoices = new[]
+                var modeChoices = new[]
                 {
                     new KeyValuePair<string, string>("Lights", S.PairLights),
                     new KeyValuePair<string, string>("Blind", S.PairBlind)
@@ -565,7 +565,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
                     AddProperty(this, "pair" + i.ToString(CultureInfo.InvariantCulture) + "Mode",
                         DynamicDefinitions.Selector("Outputs " + ((i * 2) - 1).ToString(CultureInfo.InvariantCulture)
                             + "-" + (i * 2).ToString(CultureInfo.InvariantCulture),
-                            playbackChoices, e => ((HmModuleEntity)e)._module.RelayBlind(pair) != null ? "Blind" : "Lights"));
+                            modeChoices, e => ((HmModuleEntity)e)._module.RelayBlind(pair) != null ? "Blind" : "Lights"));
                 }
                 var networkChoices = HmZigbee.Choices.Select(k => new KeyValuePair<string, string>(k, HmZigbee.NetworkName(k, S.IsPortuguese))).ToList();
                 AddProperty(this, "zbNetwork",
