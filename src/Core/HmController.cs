@@ -504,7 +504,7 @@ namespace EvvoNia.HomeManager.Core
             for (int o = 1; o <= info.Outputs; o++)
                 Send(slot, HmProtocol.OutputInit(o, rec.OutputInit[o - 1]));
             if (rec.DefaultIo && info.Outputs > 0)
-                WriteMemory(slot, HmProtocol.DefaultIoMemory(8));
+                WriteMemory(slot, HmProtocol.DefaultIoMemory(HmProtocol.MemoryBlocks));
             if (!gravado) return;
             Log(rec.Name + ": entradas, entrada analógica e estado inicial das saídas gravados no módulo");
             // The assignment evaluates to true, so UpdateModule always counts this as a change and
@@ -754,7 +754,7 @@ namespace EvvoNia.HomeManager.Core
         public bool ApplyDefaultIo(int slot)
         {
             if (InfoOf(slot) == null || InfoOf(slot).Outputs == 0 || !IsOnline(slot) || !CommandsAllowed()) return false;
-            WriteMemory(slot, HmProtocol.DefaultIoMemory(8));
+            WriteMemory(slot, HmProtocol.DefaultIoMemory(HmProtocol.MemoryBlocks));
             // The assignment evaluates to true, so SystemChanged is raised even when DefaultIo was
             // already set.
             UpdateModule(slot, m => m.DefaultIo = true);
@@ -1035,7 +1035,7 @@ namespace EvvoNia.HomeManager.Core
                 Log("Módulo " + slot + ": código RF recebido sem aprendizado pendente, ignorado");
                 return;
             }
-            (int s, int n, RfAction a) = pending.Value;
+            (_, int n, RfAction a) = pending.Value;
             if (UpdateModule(slot, m =>
             {
                 var rb = m.Blind(n);
@@ -1530,8 +1530,7 @@ namespace EvvoNia.HomeManager.Core
             {
                 // Random.Next excludes its upper bound, so generated numbers range from 000001 to
                 // FFFFFE as six hex digits.
-                string generated = NewNetId?.Invoke() ?? _netIdRandom.Next(1, 16777215).ToString("X6", CultureInfo.InvariantCulture);
-                id = generated;
+                id = NewNetId?.Invoke() ?? _netIdRandom.Next(1, 16777215).ToString("X6", CultureInfo.InvariantCulture);
             } while (used.Contains(id) || id == "000000");
             net.NetId = id;
             Log(HmZigbee.NetworkName(key, true) + " criada com o número " + id);

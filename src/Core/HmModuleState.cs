@@ -30,7 +30,7 @@ namespace EvvoNia.HomeManager.Core
                 var levels = new int[outputs];
                 // Existing levels are kept up to the new count, and added outputs start at 0. An
                 // unchanged count keeps the same array.
-                System.Array.Copy(Levels, levels, System.Math.Min(outputs, Levels.Length));
+                Array.Copy(Levels, levels, Math.Min(outputs, Levels.Length));
                 Levels = levels;
             }
         }

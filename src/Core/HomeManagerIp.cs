@@ -455,7 +455,7 @@ namespace EvvoNia.HomeManager.Core
 
         public HmRfBlind Blind(int number)
         {
-            return System.Linq.Enumerable.FirstOrDefault(Blinds, delegate(HmRfBlind b) { return b.Number == number; });
+            return Blinds.FirstOrDefault(delegate(HmRfBlind b) { return b.Number == number; });
         }
 
         /// <summary>
@@ -466,7 +466,7 @@ namespace EvvoNia.HomeManager.Core
 
         public HmRelayBlind RelayBlind(int pair)
         {
-            return System.Linq.Enumerable.FirstOrDefault(RelayBlinds, delegate(HmRelayBlind b) { return b.Pair == pair; });
+            return RelayBlinds.FirstOrDefault(delegate(HmRelayBlind b) { return b.Pair == pair; });
         }
 
         public bool IsBlindOutput(int output)
@@ -713,20 +713,20 @@ namespace EvvoNia.HomeManager.Core
         public HmModule ById(string id)
         {
             if (string.IsNullOrEmpty(id)) return null;
-            return System.Linq.Enumerable.FirstOrDefault(Modules, delegate(HmModule m) { return string.Equals(m.Id, id, StringComparison.OrdinalIgnoreCase); });
+            return Modules.FirstOrDefault(delegate(HmModule m) { return string.Equals(m.Id, id, StringComparison.OrdinalIgnoreCase); });
         }
 
         public HmModule BySlot(int slot)
         {
             // With duplicate slots the first module in the list wins.
-            return System.Linq.Enumerable.FirstOrDefault(Modules, delegate(HmModule m) { return m.Slot == slot; });
+            return Modules.FirstOrDefault(delegate(HmModule m) { return m.Slot == slot; });
         }
 
         public HmModule ByIp(string ip)
         {
             if (string.IsNullOrEmpty(ip)) return null;
             // IP matching is exact and ordinal, unlike the id lookup.
-            return System.Linq.Enumerable.FirstOrDefault(Modules, delegate(HmModule m) { return m.Ip == ip; });
+            return Modules.FirstOrDefault(delegate(HmModule m) { return m.Ip == ip; });
         }
 
         public string ToJson()
