@@ -55,7 +55,7 @@ namespace EvvoNia.HomeManager.Tests
         private bool Logged(string text) { lock (_log) return _log.Any(l => l.Contains(text)); }
 
         [Fact]
-        public void Job01_SystemStoredAndLoaded()
+        public void SystemStoredAndLoaded()
         {
             var system = new HmSystem();
             system.Networks["B"].NetId = "00ABCD";
@@ -78,7 +78,7 @@ namespace EvvoNia.HomeManager.Tests
         }
 
         [Fact]
-        public void Job02_DiscoveryFindsAndUpdatesModules()
+        public void DiscoveryFindsAndUpdatesModules()
         {
             _net.Macs[Ip] = "AA:BB:CC:DD:EE:FF";
             var added = new List<string>();
@@ -106,7 +106,7 @@ namespace EvvoNia.HomeManager.Tests
         }
 
         [Fact]
-        public void Job03_ModulesAddedAndDroppedByIp()
+        public void ModulesAddedAndDroppedByIp()
         {
             _ctl.SetManualIps(new[] { " 127.0.1.5 ", "127.0.1.6", "", "127.0.1.6" });
             Assert.Equal(new[] { "127.0.1.5", "127.0.1.6" }, _ctl.System.Modules.Select(m => m.Ip));
@@ -120,7 +120,7 @@ namespace EvvoNia.HomeManager.Tests
         }
 
         [Fact]
-        public void Job04_LinkKeepsAliveWatchesAndReconnects()
+        public void LinkKeepsAliveWatchesAndReconnects()
         {
             _ctl.KeepAlive = TimeSpan.FromMilliseconds(100);
             var m = Online();
@@ -139,7 +139,7 @@ namespace EvvoNia.HomeManager.Tests
         }
 
         [Fact]
-        public void Job04_CommandsArePaced()
+        public void CommandsArePaced()
         {
             _ctl.CommandDelay = TimeSpan.FromMilliseconds(100);
             var m = Online();
@@ -151,7 +151,7 @@ namespace EvvoNia.HomeManager.Tests
         }
 
         [Fact]
-        public void Job05_ComingOnlineQueriesAndConfiguresOnce()
+        public void ComingOnlineQueriesAndConfiguresOnce()
         {
             var m = Online();
             Assert.Equal(new[] { "STT", "VER" }, m.Commands.Take(2));
@@ -165,7 +165,7 @@ namespace EvvoNia.HomeManager.Tests
         }
 
         [Fact]
-        public void Job05_VersionCorrectsTheModelOfAModuleAddedByIp()
+        public void VersionCorrectsTheModelOfAModuleAddedByIp()
         {
             var m = _net.Module(Ip);
             m.Reply = c => c == "VER" ? "VER:HM-4D,2.1" : null;
@@ -178,7 +178,7 @@ namespace EvvoNia.HomeManager.Tests
         }
 
         [Fact]
-        public void Job05_AnnouncementBeforeTheVersionReplySetsUpAModuleAddedByIp()
+        public void AnnouncementBeforeTheVersionReplySetsUpAModuleAddedByIp()
         {
             var m = _net.Module(Ip);
             _ctl.SetManualIps(new[] { Ip });
@@ -191,7 +191,7 @@ namespace EvvoNia.HomeManager.Tests
         }
 
         [Fact]
-        public void Job06_ReportsReachStateAndEvents()
+        public void ReportsReachStateAndEvents()
         {
             var outputs = new List<(int, int, int)>();
             var inputs = new List<(int, InputType, int)>();
@@ -217,7 +217,7 @@ namespace EvvoNia.HomeManager.Tests
         }
 
         [Fact]
-        public void Job07_OutputCommands()
+        public void OutputCommands()
         {
             var m = Online("CON:HM-4D,0102030405,000000,NNNN");
             _ctl.DimmerRamp = RampRate.Lento;
@@ -236,7 +236,7 @@ namespace EvvoNia.HomeManager.Tests
         }
 
         [Fact]
-        public void Job08_ModuleSettings()
+        public void ModuleSettings()
         {
             var m = Online();
             m.Clear();
@@ -256,7 +256,7 @@ namespace EvvoNia.HomeManager.Tests
         }
 
         [Fact]
-        public void Job09_InputActionMemory()
+        public void InputActionMemory()
         {
             var m = Online();
             m.Clear();
@@ -273,7 +273,7 @@ namespace EvvoNia.HomeManager.Tests
         }
 
         [Fact]
-        public void Job10_ReplacedModuleInheritsSlot()
+        public void ReplacedModuleInheritsSlot()
         {
             Online();
             _ctl.SetRelayBlind(1, 2, true);
@@ -291,7 +291,7 @@ namespace EvvoNia.HomeManager.Tests
         }
 
         [Fact]
-        public void Job11_RebootById()
+        public void RebootById()
         {
             Online();
             Assert.True(_ctl.Reboot(1));
@@ -299,7 +299,7 @@ namespace EvvoNia.HomeManager.Tests
         }
 
         [Fact]
-        public void Job12_RemoveReleasesZigbee()
+        public void RemoveReleasesZigbee()
         {
             var m = Online();
             Assert.True(_ctl.Remove(1, true, out _));
@@ -310,7 +310,7 @@ namespace EvvoNia.HomeManager.Tests
         }
 
         [Fact]
-        public void Job13_CurtainOnRelayPair()
+        public void CurtainOnRelayPair()
         {
             var m = Online();
             Assert.True(_ctl.SetRelayBlind(1, 2, true));
@@ -325,7 +325,7 @@ namespace EvvoNia.HomeManager.Tests
         }
 
         [Fact]
-        public void Job14_RfCurtains()
+        public void RfCurtains()
         {
             var m = Online("CON:HM-RF,5566778899AA,000000,");
             var learned = new List<(int, int, RfAction)>();
@@ -359,7 +359,7 @@ namespace EvvoNia.HomeManager.Tests
         }
 
         [Fact]
-        public void Job15_ZigbeeCreatedOnConAndGivenUp()
+        public void ZigbeeCreatedOnConAndGivenUp()
         {
             _ctl.DefaultZigbeeNetwork = "A";
             _ctl.ZigbeeRetry = TimeSpan.Zero;
@@ -385,7 +385,7 @@ namespace EvvoNia.HomeManager.Tests
         }
 
         [Fact]
-        public void Job15_ModuleZigbeeChosenAndMembersRejoined()
+        public void ModuleZigbeeChosenAndMembersRejoined()
         {
             var coord = Online();
             var member = _net.Module("127.0.1.3");
@@ -409,7 +409,7 @@ namespace EvvoNia.HomeManager.Tests
         }
 
         [Fact]
-        public void Job16_DailyStatusAndDirectAnnouncement()
+        public void DailyStatusAndDirectAnnouncement()
         {
             var m = Online();
             m.Clear();

@@ -18,7 +18,7 @@ namespace EvvoNia.HomeManager.Tests
         private bool Changed(string change) { lock (_h.Changes) return _h.Changes.Contains(change); }
 
         [Fact]
-        public void Job17_HostStartsTheDriverWhichFindsModules()
+        public void HostStartsTheDriverWhichFindsModules()
         {
             Assert.Equal(new[] { HmPlatformDriver.PlatformId }, _h.DeviceIds);
             _h.StartWithModule();
@@ -27,7 +27,7 @@ namespace EvvoNia.HomeManager.Tests
         }
 
         [Fact]
-        public void Job18_ConfigurationIsApplied()
+        public void ConfigurationIsApplied()
         {
             _h.Configure("language", "en-US");
             _h.Configure("acceptNewModules", "não");
@@ -49,7 +49,7 @@ namespace EvvoNia.HomeManager.Tests
         }
 
         [Fact]
-        public void Job19_PlatformEntityShowsStateAndRunsItsCommands()
+        public void PlatformEntityShowsStateAndRunsItsCommands()
         {
             const string p = HmPlatformDriver.PlatformId;
             _h.Host.Start();
@@ -73,7 +73,7 @@ namespace EvvoNia.HomeManager.Tests
         }
 
         [Fact]
-        public void Job21_ModuleEntityCommandsReachTheModuleAndInputsRaiseEvents()
+        public void ModuleEntityCommandsReachTheModuleAndInputsRaiseEvents()
         {
             var m = _h.StartWithModule();
             _h.Run("module1", "setIn2Type", "Interruptor");
@@ -98,7 +98,7 @@ namespace EvvoNia.HomeManager.Tests
         }
 
         [Fact]
-        public void Job22_RfCurtainIsPairedAndLearned()
+        public void RfCurtainIsPairedAndLearned()
         {
             var m = _h.StartWithModule("HM-RF", "127.0.0.5", "5566778899AA");
             _h.Run("module1", "addBlind");
@@ -127,7 +127,7 @@ namespace EvvoNia.HomeManager.Tests
         }
 
         [Fact]
-        public void Job23_RelayCurtainDrivesAndFollowsThePair()
+        public void RelayCurtainDrivesAndFollowsThePair()
         {
             var m = _h.StartWithModule();
             _h.Run("module1", "setPair2Mode", "Blind");
@@ -146,7 +146,7 @@ namespace EvvoNia.HomeManager.Tests
         }
 
         [Fact]
-        public void Job24_ChildEntitiesFollowTheSystem()
+        public void ChildEntitiesFollowTheSystem()
         {
             var added = new System.Collections.Generic.List<(string, object)>();
             _h.Host.DeviceAdded += (id, d) => added.Add((id, d));
@@ -165,7 +165,7 @@ namespace EvvoNia.HomeManager.Tests
         }
 
         [Fact]
-        public void Job25_SystemSurvivesARestart()
+        public void SystemSurvivesARestart()
         {
             _h.StartWithModule();
             _h.Run("module1", "setPair3Mode", "Blind");
